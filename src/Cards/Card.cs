@@ -170,7 +170,7 @@ namespace Jam.Cards
         void Awake() => Apply();
 
         /// Builds a card from quads and a box collider.
-        public static CardView Create(CardDatabase db, Card c, Transform parent)
+        public static CardView Create(CardDatabase db, Card c, Transform parent = null)
         {
             var go = new GameObject("Card");
             go.transform.SetParent(parent, false);
