@@ -104,7 +104,9 @@ namespace Player
                     sb.Append(t.name).Append(": ").AppendLine(Plain(t.text));
             foreach (var b in UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None))
                 if (Pressable(b)) sb.AppendLine($"({b.name})");
-            foreach (var n in WorldColliders().Where(c => OnScreen(c.bounds.center, out _)).Select(c => c.name).Distinct())
+            // World objects left to right, as they are seen.
+            foreach (var n in WorldColliders().Select(c => (c.name, on: OnScreen(c.bounds.center, out var p), p.x))
+                         .Where(c => c.on).OrderBy(c => c.x).Select(c => c.name).Distinct())
                 sb.AppendLine($"[{n}]");
             return sb.AppendLine().ToString();
         }

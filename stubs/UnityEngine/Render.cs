@@ -16,7 +16,6 @@ namespace UnityEngine
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     public enum LightType { Spot, Directional, Point }
     public enum LightShadows { None, Hard, Soft }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public partial class GameObject
     {
@@ -45,34 +44,28 @@ namespace UnityEngine
 
     public class Shader : Object
     {
-        static readonly Dictionary<string, int> _ids = new Dictionary<string, int>();
-        static readonly Dictionary<string, Shader> _shaders = new Dictionary<string, Shader>();
-        static readonly Dictionary<int, float> _globals = new Dictionary<int, float>();
+        static readonly Dictionary<string, int> _ids = new();
+        static readonly Dictionary<string, Shader> _shaders = new();
+        static readonly Dictionary<int, float> _globals = new();
 
         Shader() { }
 
+        // Locked: static field initialisers in several classes may ask at once.
         public static int PropertyToID(string name)
         {
-            lock (_ids)
-            {
-                if (!_ids.TryGetValue(name, out var id)) _ids[name] = id = _ids.Count + 1;
-                return id;
-            }
+            lock (_ids) return _ids.TryGetValue(name, out var id) ? id : _ids[name] = _ids.Count + 1;
         }
 
         // Any name is found (there are no shader assets here); the same name gives the same shader.
         public static Shader Find(string name)
         {
-            lock (_shaders)
-            {
-                if (!_shaders.TryGetValue(name, out var s)) _shaders[name] = s = new Shader { name = name };
-                return s;
-            }
+            if (!_shaders.TryGetValue(name, out var s)) _shaders[name] = s = new Shader { name = name };
+            return s;
         }
 
-        public static void SetGlobalFloat(int nameID, float value) { lock (_globals) _globals[nameID] = value; }
+        public static void SetGlobalFloat(int nameID, float value) => _globals[nameID] = value;
         public static void SetGlobalFloat(string name, float value) => SetGlobalFloat(PropertyToID(name), value);
-        public static float GetGlobalFloat(int nameID) { lock (_globals) return _globals.TryGetValue(nameID, out var v) ? v : 0f; }
+        public static float GetGlobalFloat(int nameID) => _globals.TryGetValue(nameID, out var v) ? v : 0f;
         public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
     }
 
@@ -105,9 +98,8 @@ namespace UnityEngine
 
     public sealed class MaterialPropertyBlock
     {
-        internal PropertyMap _p = new PropertyMap();
+        internal PropertyMap _p = new();
 
-        public bool isEmpty => _p.Count == 0;
         public void Clear() => _p.Clear();
         public void SetFloat(int nameID, float value) => _p[nameID] = value;
         public void SetColor(int nameID, Color value) => _p[nameID] = value;
@@ -121,7 +113,7 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        PropertyMap _block = new PropertyMap();
+        PropertyMap _block = new();
         Material _instance;
 
         public bool enabled { get; set; } = true;
@@ -198,8 +190,6 @@ namespace UnityEngine
         float _aspect;
         public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
         public bool allowMSAA = true;
-        public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
 
         public float aspect { get => _aspect > 0f ? _aspect : (float)Screen.width / Screen.height; set => _aspect = value; }
 
@@ -254,14 +244,8 @@ namespace UnityEngine
             public float constant, constantMin, constantMax, curveMultiplier;
             public AnimationCurve curve;
             public MinMaxCurve(float constant) : this() { this.constant = constant; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) : this()
-            {
-                mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve;
-            }
-            public MinMaxCurve(float min, float max) : this()
-            {
-                mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max;
-            }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
+            public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
             public float Evaluate(float time, float lerpFactor) => mode switch
             {
@@ -319,19 +303,19 @@ namespace UnityEngine
             public Color startColor { get => _startColor; set { _startColor = value; hasColor = true; } }
         }
 
-        readonly List<Particle> _live = new List<Particle>();
+        readonly List<Particle> _live = new();
         float _simTime;
         bool _playing;
         public int emittedTotal;   // stub-only: particles ever emitted (not counting ones refused at maxParticles)
 
-        public MainModule main { get; } = new MainModule();
-        public NoiseModule noise { get; } = new NoiseModule();
-        public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
-        public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
-        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get; } = new LimitVelocityOverLifetimeModule();
-        public RotationOverLifetimeModule rotationOverLifetime { get; } = new RotationOverLifetimeModule();
-        public EmissionModule emission { get; } = new EmissionModule();
-        public ShapeModule shape { get; } = new ShapeModule();
+        public MainModule main { get; } = new();
+        public NoiseModule noise { get; } = new();
+        public ColorOverLifetimeModule colorOverLifetime { get; } = new();
+        public SizeOverLifetimeModule sizeOverLifetime { get; } = new();
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get; } = new();
+        public RotationOverLifetimeModule rotationOverLifetime { get; } = new();
+        public EmissionModule emission { get; } = new();
+        public ShapeModule shape { get; } = new();
 
         public bool isPlaying => _playing;
         public int particleCount { get { Simulate(); return _live.Count; } }

@@ -1,11 +1,10 @@
 // Stand-in for Unity, written for this game: RectTransform, Canvas, CanvasGroup, RectTransformUtility, TextAnchor,
 // UnityEngine.UI (Graphic, Text, Image, Selectable, Button, Slider), UnityEngine.Events and UnityEngine.EventSystems.
-// Nothing is drawn; layout, text measuring, pointer raycasts and button clicks are worked out for real.
+// Nothing is drawn; layout, text measuring and pointer raycasts are worked out for real.
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using UnityEngine.Events;
-using UnityEngine.InputSystem;
 
 namespace UnityEngine
 {
@@ -246,7 +245,6 @@ namespace UnityEngine.UI
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-        internal void Click() { if (isActiveAndEnabled && IsInteractable()) onClick.Invoke(); }
     }
 
     public class Slider : Selectable
@@ -281,65 +279,22 @@ namespace UnityEngine.EventSystems
         void OnDisable() { if (current == this) current = null; }
         void OnDestroy() => OnDisable();
 
-        public bool IsPointerOverGameObject() => Raycast(Mouse.current.position.ReadValue()) != null;
-
-        // A left press goes to the first Button on or above the topmost graphic under the pointer (a disabled
-        // one still swallows it, as in Unity).
-        void Update()
+        // Over UI when the pointer is inside the screen rect of an active, enabled raycast target whose
+        // CanvasGroups let raycasts through.
+        public bool IsPointerOverGameObject()
         {
-            var m = Mouse.current;
-            if (!m.leftButton.wasPressedThisFrame) return;
-            var hit = Raycast(m.position.ReadValue());
-            for (var t = hit != null ? hit.transform : null; t != null; t = t.parent)
-            {
-                var b = t.GetComponent<Button>();
-                if (b != null && b.isActiveAndEnabled) { b.Click(); return; }
-            }
-        }
-
-        // The topmost graphic under a screen point: graphics draw by their root canvas's sortingOrder, then in
-        // hierarchy order, and the last drawn is on top.
-        internal static Graphic Raycast(Vector2 p)
-        {
-            Graphic best = null;
-            List<int> bestKey = null;
+            Vector2 p = InputSystem.Mouse.current.position.ReadValue();
             var c = new Vector3[4];
             foreach (var g in Object.FindObjectsByType<Graphic>(FindObjectsSortMode.None))
             {
                 var rt = g.rectTransform;
                 if (!g.isActiveAndEnabled || !g.raycastTarget || rt == null) continue;
                 rt.GetWorldCorners(c);
-                if (p.x < Mathf.Min(c[0].x, c[2].x) || p.x > Mathf.Max(c[0].x, c[2].x) ||
-                    p.y < Mathf.Min(c[0].y, c[2].y) || p.y > Mathf.Max(c[0].y, c[2].y)) continue;
-                if (!CanvasGroup.Allows(rt, cg => cg.blocksRaycasts)) continue;
-                var key = DrawKey(rt);
-                if (best == null || Later(key, bestKey)) { best = g; bestKey = key; }
+                if (p.x >= Mathf.Min(c[0].x, c[2].x) && p.x <= Mathf.Max(c[0].x, c[2].x) &&
+                    p.y >= Mathf.Min(c[0].y, c[2].y) && p.y <= Mathf.Max(c[0].y, c[2].y) &&
+                    CanvasGroup.Allows(rt, cg => cg.blocksRaycasts)) return true;
             }
-            return best;
-        }
-
-        static List<int> DrawKey(Transform t)
-        {
-            var key = new List<int>();
-            int order = 0;
-            for (; t != null; t = t.parent)
-            {
-                var cv = t.GetComponent<Canvas>();
-                if (cv != null) order = cv.sortingOrder;
-                var p = t.parent;
-                int i = 0;
-                if (p != null) while (p.GetChild(i) != t) i++;
-                key.Insert(0, i);
-            }
-            key.Insert(0, order);
-            return key;
-        }
-
-        static bool Later(List<int> a, List<int> b)
-        {
-            for (int i = 0; i < a.Count && i < b.Count; i++)
-                if (a[i] != b[i]) return a[i] > b[i];
-            return a.Count > b.Count; // a child draws after its parent
+            return false;
         }
     }
 }
