@@ -153,7 +153,7 @@ namespace Jam
             var profile = ScriptableObject.CreateInstance<VolumeProfile>();
             profile.Add<Vignette>(true);
             profile.Add<ColorAdjustments>(true);
-            profile.Add<Bloom>(true);
+            profile.Add<Bloom>(true).highQualityFiltering.value = true; // as the scene has it, so WebGL has it to turn off
             profile.Add<DepthOfField>(true);
             profile.Add<FilmGrain>(true);
             profile.Add<ChromaticAberration>(true);

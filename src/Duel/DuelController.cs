@@ -720,9 +720,10 @@ namespace Jam.Duel
             {
                 var it = h.collider.GetComponent<TableItem>();
                 // A card nearer than an item blocks the item, so hovering over cards shows no item
-                // tooltip.
+                // tooltip. A bought note or a sold item is neither on offer nor owned while it flies
+                // off, so it can't be bought or sold twice.
                 if (h.collider.GetComponent<Cards.CardView>() != null && h.distance < best) { hoverItem = null; best = h.distance; }
-                else if (it != null && h.distance < best) { hoverItem = it; best = h.distance; }
+                else if (it != null && (_forSale.Contains(it) || _owned.Contains(it)) && h.distance < best) { hoverItem = it; best = h.distance; }
             }
             if (hoverItem != _hoverItem)
             {
@@ -819,6 +820,7 @@ namespace Jam.Duel
             // ownedSlots.
             var slot = ownedSlots[_owned.Count];
             _owned.Add(item);
+            UpdateResources(); // the item count shows the new item
             item.restPos = slot.position;
             item.transform.DOKill();
             item.transform.DOJump(slot.position, 0.12f, 1, 0.6f, false).SetEase(Ease.OutQuad);

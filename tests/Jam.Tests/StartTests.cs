@@ -57,8 +57,9 @@ namespace Jam.Tests
         public void PlayingAHandScoresAndPaysWax()
         {
             var g = new Play().Begin();
-            var best = PokerHands.Ranked(g.Hand(), 5)[0];
-            Assert.Equal(best.result.Score, g.PlayBest());
+            // Two cards score at most 64, so the shadow (300) stands and no refill hides the cost.
+            var best = PokerHands.Ranked(g.Hand(), 2)[0];
+            Assert.Equal(best.result.Score, g.PlayBest(2));
             Assert.Equal(120 - (8 + 4 * best.cards.Count), g.Wax());
             Assert.Equal(8, g.Hand().Count);
         }
