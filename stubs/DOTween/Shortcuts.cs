@@ -14,10 +14,8 @@ namespace DG.Tweening
             => To(t, duration, () => t.position, v => t.position = v, endValue);
         public static Tweener DOLocalMove(this Transform t, Vector3 endValue, float duration)
             => To(t, duration, () => t.localPosition, v => t.localPosition = v, endValue);
-        public static Tweener DOScale(this Transform t, Vector3 endValue, float duration)
-            => To(t, duration, () => t.localScale, v => t.localScale = v, endValue);
         public static Tweener DOScale(this Transform t, float endValue, float duration)
-            => t.DOScale(new Vector3(endValue, endValue, endValue), duration);
+            => To(t, duration, () => t.localScale, v => t.localScale = v, new Vector3(endValue, endValue, endValue));
 
         public static Tweener DOLocalMoveY(this Transform t, float endValue, float duration)
         {
@@ -37,7 +35,7 @@ namespace DG.Tweening
             => To(t, duration, () => t.localRotation, q => t.localRotation = q, endValue);
 
         // Straight to endValue while hopping numJumps parabolas of height jumpPower on top.
-        public static Tweener DOJump(this Transform t, Vector3 endValue, float jumpPower, int numJumps, float duration, bool snapping = false)
+        public static Tweener DOJump(this Transform t, Vector3 endValue, float jumpPower, int numJumps, float duration, bool snapping)
         {
             Vector3 from = default;
             numJumps = Math.Max(1, numJumps);
@@ -49,14 +47,14 @@ namespace DG.Tweening
             });
         }
 
-        public static Tweener DOPunchPosition(this Transform t, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f, bool snapping = false)
+        public static Tweener DOPunchPosition(this Transform t, Vector3 punch, float duration, int vibrato, float elasticity)
         {
             Vector3 from = default;
             return Make(t, duration, () => from = t.localPosition,
-                p => t.localPosition = p == 1f ? from : Snap(from + punch * Punch(p, vibrato, elasticity), snapping));
+                p => t.localPosition = p == 1f ? from : from + punch * Punch(p, vibrato, elasticity));
         }
 
-        public static Tweener DOPunchScale(this Transform t, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f)
+        public static Tweener DOPunchScale(this Transform t, Vector3 punch, float duration, int vibrato, float elasticity)
         {
             Vector3 from = default;
             return Make(t, duration, () => from = t.localScale,
@@ -64,7 +62,7 @@ namespace DG.Tweening
         }
 
         // Punches the local euler angles; the end restores the exact starting rotation.
-        public static Tweener DOPunchRotation(this Transform t, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f)
+        public static Tweener DOPunchRotation(this Transform t, Vector3 punch, float duration, int vibrato, float elasticity)
         {
             Quaternion from = default;
             Vector3 euler = default;
@@ -75,8 +73,8 @@ namespace DG.Tweening
             });
         }
 
-        public static Tweener DOShakePosition(this Transform t, float duration, float strength = 1f, int vibrato = 10,
-            float randomness = 90f, bool snapping = false, bool fadeOut = true)
+        public static Tweener DOShakePosition(this Transform t, float duration, float strength, int vibrato,
+            float randomness, bool snapping, bool fadeOut)
         {
             Vector3 from = default;
             Vector3[] path = null;

@@ -10,7 +10,7 @@ namespace DG.Tweening
     public delegate void DOSetter<in T>(T pNewValue);
     public delegate void TweenCallback();
 
-    public enum Ease { Linear, InSine, OutSine, InOutSine, InQuad, OutQuad, InOutQuad, InCubic, OutCubic, InOutCubic, InBack, OutBack, OutBounce }
+    public enum Ease { Linear, OutSine, InOutSine, OutQuad, InCubic, OutCubic, InBack, OutBack, OutBounce }
     public enum LoopType { Restart, Yoyo }
 
     public abstract class Tween
@@ -33,11 +33,9 @@ namespace DG.Tweening
         // Length of all loops; an endless loop counts once when placed in a sequence.
         internal float Span => duration * Math.Max(loops, 1);
 
-        public bool IsActive() => active;
-        public bool IsComplete() => done;
         public CustomYieldInstruction WaitForCompletion() => new TweenWait(this);
 
-        public void Kill(bool complete = false)
+        public void Kill(bool complete)
         {
             if (!active) return;
             if (complete) Complete();
@@ -200,8 +198,8 @@ namespace DG.Tweening
         }
 
         public static Sequence Sequence() => new Sequence();
-        public static int Kill(object targetOrId, bool complete = false) => TweenManager.Kill(targetOrId, complete);
-        public static int KillAll(bool complete = false) => TweenManager.Kill(null, complete);
+        public static int Kill(object targetOrId) => TweenManager.Kill(targetOrId, false);
+        public static int KillAll() => TweenManager.Kill(null, false);
     }
 
     public static class TweenSettingsExtensions
@@ -212,7 +210,7 @@ namespace DG.Tweening
         public static T SetId<T>(this T t, object id) where T : Tween { t.id = id; return t; }
         public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween { t.onComplete = action; return t; }
 
-        public static T SetLoops<T>(this T t, int loops, LoopType loopType = LoopType.Restart) where T : Tween
+        public static T SetLoops<T>(this T t, int loops, LoopType loopType) where T : Tween
         {
             t.loops = loops == 0 ? 1 : loops;
             t.loopType = loopType;
@@ -271,15 +269,11 @@ namespace DG.Tweening
             switch (e)
             {
                 case Ease.Linear: return p;
-                case Ease.InSine: return 1f - MathF.Cos(p * MathF.PI / 2f);
                 case Ease.OutSine: return MathF.Sin(p * MathF.PI / 2f);
                 case Ease.InOutSine: return (1f - MathF.Cos(p * MathF.PI)) / 2f;
-                case Ease.InQuad: return p * p;
                 case Ease.OutQuad: return 1f - q * q;
-                case Ease.InOutQuad: return p < 0.5f ? 2f * p * p : 1f - 2f * q * q;
                 case Ease.InCubic: return p * p * p;
                 case Ease.OutCubic: return 1f - q * q * q;
-                case Ease.InOutCubic: return p < 0.5f ? 4f * p * p * p : 1f - 4f * q * q * q;
                 case Ease.InBack: return p * p * (C3 * p - C1);
                 case Ease.OutBack: return 1f - q * q * (C3 * q - C1);
                 case Ease.OutBounce: return Bounce(p);

@@ -4,18 +4,17 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public sealed class AudioClip : Object
     {
         AudioClip() { }
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
     }
 
     public class AudioListener : Behaviour
@@ -42,7 +41,7 @@ namespace UnityEngine
 
         // A different clip stops the source, as in Unity.
         public AudioClip clip { get => _clip; set { if (!ReferenceEquals(value, _clip)) Stop(); _clip = value; } }
-        public bool loop { get => _loop; set { if (_loop && !value) Rebase(time); _loop = value; } }
+        public bool loop { set { if (_loop && !value) Rebase(time); _loop = value; } }
         public float volume { get => _volume; set => _volume = Math.Clamp(value, 0f, 1f); }
         public float pitch { get => _pitch; set { Rebase(Pos); _pitch = value; } }
 

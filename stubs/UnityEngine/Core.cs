@@ -20,7 +20,6 @@ namespace UnityEngine
 
         public virtual string name { get => _name; set => _name = value; }
         public int GetInstanceID() => _id;
-        public override string ToString() => name;
 
         // A destroyed object equals null and is false, as in Unity.
         static bool Dead(Object o) => ReferenceEquals(o, null) || o._destroyed;
@@ -75,12 +74,8 @@ namespace UnityEngine
 
         public Transform transform { get; private set; }
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -131,8 +126,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => _components.Where(c => !c._destroyed).OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type t) => _components.FirstOrDefault(c => !c._destroyed && t.IsInstanceOfType(c));
-        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -147,8 +140,6 @@ namespace UnityEngine
             list.AddRange(g._components.Where(c => !c._destroyed).OfType<T>());
             foreach (Transform ch in g.transform) Collect(ch.gameObject, list, inactive);
         }
-
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool on)
         {
@@ -179,11 +170,8 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string t) => gameObject.tag == t;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type t) => gameObject.GetComponent(t);
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
         protected internal virtual void OnAttached() { }
@@ -266,8 +254,6 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopCoroutine(Coroutine c) { if (c != null) { c.done = true; _routines.Remove(c); } }
-        public void StopAllCoroutines() { foreach (var c in _routines) c.done = true; _routines.Clear(); }
 
         internal void StepRoutines()
         {
@@ -301,9 +287,7 @@ namespace UnityEngine
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public int childCount => _children.Count;
         public Transform GetChild(int i) => _children[i];
-        public Transform root => _parent == null ? this : _parent.root;
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
-        public Transform Find(string n) => _children.FirstOrDefault(c => c.name == n);
 
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
@@ -446,25 +430,23 @@ namespace UnityEngine
         static double s_time, s_unscaled, s_real;
         public static float time => (float)s_time;
         public static float unscaledTime => (float)s_unscaled;
-        public static float realtimeSinceStartup => (float)s_real;
         public static double realtimeSinceStartupAsDouble => s_real;
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)
         {
             frameCount++;
             unscaledDeltaTime = dt;
-            deltaTime = dt * timeScale;
+            deltaTime = dt;
             s_time += deltaTime;
             s_unscaled += dt;
             s_real += dt;
         }
     }
 
-    public enum RuntimePlatform { WindowsEditor, LinuxPlayer, WindowsPlayer, OSXPlayer, WebGLPlayer }
+    public enum RuntimePlatform { LinuxPlayer, WebGLPlayer }
 
     public static class Application
     {
@@ -489,8 +471,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object m) => Console.Error.WriteLine(m);
-        public static void LogWarning(object m) => Console.Error.WriteLine("warning: " + m);
         public static void LogError(object m) => Console.Error.WriteLine("error: " + m);
         public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }
@@ -508,8 +488,7 @@ namespace UnityEngine
     public class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
     public class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
     public class ExecuteAlways : Attribute { }
-    public class SerializeField : Attribute { }
-    public class CreateAssetMenuAttribute : Attribute { public string menuName { get; set; } public string fileName { get; set; } }
+    public class CreateAssetMenuAttribute : Attribute { public string menuName { get; set; } }
 
     // The frame loop of the headless player.
     public static class PlayerLoop
@@ -594,10 +573,9 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public int buildIndex { get; internal set; }
-        public bool isLoaded => true;
     }
 
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public static class SceneManager
     {

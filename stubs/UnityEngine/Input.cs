@@ -1,5 +1,5 @@
 // Stand-in for Unity's Input System, written for this game: the Mouse and Keyboard devices and the controls it reads.
-// Stub-only Press(), Set() and MoveTo() let the player drive them one frame at a time.
+// Stub-only Press() and Set() let the player drive them one frame at a time.
 namespace UnityEngine.InputSystem.Controls
 {
     public class ButtonControl
@@ -8,7 +8,6 @@ namespace UnityEngine.InputSystem.Controls
         // Pressed for the next frame to run: the core bumps Time.frameCount at the start of each frame.
         public void Press() => _frame = Time.frameCount + 1;
         public bool wasPressedThisFrame => _frame == Time.frameCount;
-        public bool isPressed => _frame == Time.frameCount;
     }
 
     public class Vector2Control
@@ -28,7 +27,6 @@ namespace UnityEngine.InputSystem
         public static Mouse current { get; } = new Mouse();
         public Vector2Control position { get; } = new Vector2Control();
         public ButtonControl leftButton { get; } = new ButtonControl();
-        public void MoveTo(Vector2 screenPoint) => position.Set(screenPoint);
     }
 
     public class Keyboard
@@ -36,6 +34,5 @@ namespace UnityEngine.InputSystem
         public static Keyboard current { get; } = new Keyboard();
         public ButtonControl enterKey { get; } = new ButtonControl();
         public ButtonControl spaceKey { get; } = new ButtonControl();
-        public ButtonControl escapeKey { get; } = new ButtonControl();
     }
 }

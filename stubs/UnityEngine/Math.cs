@@ -2,7 +2,6 @@
 // Mathf, Random, Gradient, AnimationCurve). Unity's conventions: left-handed axes (x right, y up, z forward),
 // angles in degrees, Euler applied Z, then X, then Y.
 using System;
-using System.Globalization;
 
 namespace UnityEngine;
 
@@ -10,21 +9,8 @@ public struct Vector2
 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
-    public float this[int i] { get => i == 0 ? x : y; set { if (i == 0) x = value; else y = value; } }
     public static Vector2 zero => new(0, 0);
     public static Vector2 one => new(1, 1);
-    public static Vector2 up => new(0, 1);
-    public static Vector2 down => new(0, -1);
-    public static Vector2 left => new(-1, 0);
-    public static Vector2 right => new(1, 0);
-    public float sqrMagnitude => x * x + y * y;
-    public float magnitude => MathF.Sqrt(sqrMagnitude);
-    public Vector2 normalized => ((Vector3)this).normalized;
-    public void Normalize() => this = normalized;
-    public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-    public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => a + (b - a) * t;
     public static Vector2 ClampMagnitude(Vector2 v, float max) => Vector3.ClampMagnitude(v, max);
     public static Vector2 SmoothDamp(Vector2 current, Vector2 target, ref Vector2 velocity, float smoothTime,
         float maxSpeed, float deltaTime)
@@ -38,52 +24,28 @@ public struct Vector2
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-    // As in Unity, == is approximate (squared distance under 1e-10) while Equals is exact.
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
     public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
-    public override bool Equals(object o) => o is Vector2 v && x.Equals(v.x) && y.Equals(v.y);
-    public override int GetHashCode() => HashCode.Combine(x, y);
-    public override string ToString() => Mathf.Fmt("({0:F2}, {1:F2})", x, y);
 }
 
 public struct Vector3
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) : this(x, y, 0) { }
-    public float this[int i]
-    {
-        get => i == 0 ? x : i == 1 ? y : z;
-        set { if (i == 0) x = value; else if (i == 1) y = value; else z = value; }
-    }
     public static Vector3 zero => new(0, 0, 0);
     public static Vector3 one => new(1, 1, 1);
     public static Vector3 up => new(0, 1, 0);
     public static Vector3 down => new(0, -1, 0);
-    public static Vector3 left => new(-1, 0, 0);
     public static Vector3 right => new(1, 0, 0);
     public static Vector3 forward => new(0, 0, 1);
-    public static Vector3 back => new(0, 0, -1);
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
     public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
     public void Normalize() => this = normalized;
-    public static Vector3 Normalize(Vector3 v) => v.normalized;
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-    public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
-    public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDelta)
-    {
-        var d = target - current;
-        float m = d.magnitude;
-        return m <= maxDelta || m == 0 ? target : current + d * (maxDelta / m);
-    }
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
     public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
@@ -106,29 +68,20 @@ public struct Vector3
     }
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
+    // As in Unity, == is approximate (squared distance under 1e-10).
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-    public override bool Equals(object o) => o is Vector3 v && x.Equals(v.x) && y.Equals(v.y) && z.Equals(v.z);
-    public override int GetHashCode() => HashCode.Combine(x, y, z);
-    public override string ToString() => Mathf.Fmt("({0:F2}, {1:F2}, {2:F2})", x, y, z);
 }
 
 public struct Vector4
 {
     public float x, y, z, w;
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public static Vector4 zero => new(0, 0, 0, 0);
     public static Vector4 one => new(1, 1, 1, 1);
-    public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
-    public static Vector4 operator -(Vector4 a, Vector4 b) => new(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-    public static Vector4 operator *(Vector4 a, float d) => new(a.x * d, a.y * d, a.z * d, a.w * d);
     public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
-    public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
-    public static implicit operator Vector4(Vector2 v) => new(v.x, v.y, 0, 0);
 }
 
 public struct Quaternion
@@ -170,7 +123,6 @@ public struct Quaternion
         float a = Mathf.Repeat((float)(rad * (180 / Math.PI)), 360f);
         return a >= 359.9999f ? 0 : a;
     }
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
     {
         var f = forward.normalized;
@@ -186,12 +138,6 @@ public struct Quaternion
             MathF.CopySign(C(f.z - r.x - u.y), r.y - u.x), C(r.x + u.y + f.z)).normalized;
     }
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-    // From the relative rotation with atan2: exact for tiny angles, where acos of a dot near 1 is not.
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        var d = Inverse(a.normalized) * b.normalized;
-        return 2f * MathF.Atan2(MathF.Sqrt(d.x * d.x + d.y * d.y + d.z * d.z), MathF.Abs(d.w)) * Mathf.Rad2Deg;
-    }
     public static Quaternion Inverse(Quaternion q)
     {
         float n = Dot(q, q);
@@ -202,20 +148,6 @@ public struct Quaternion
         get { float m = MathF.Sqrt(Dot(this, this)); return m < 1e-6f ? identity : Scale(this, 1 / m); }
     }
     static Quaternion Scale(Quaternion q, float k) => new(q.x * k, q.y * k, q.z * k, q.w * k);
-    static Quaternion Add(Quaternion a, Quaternion b) => new(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t) =>
-        Add(Scale(a, 1 - t), Scale(b, Dot(a, b) < 0 ? -t : t)).normalized;
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-    {
-        a = a.normalized; b = b.normalized;
-        float d = Dot(a, b);
-        if (d < 0) { d = -d; b = Scale(b, -1); } // the short way round
-        if (d > 0.9995f) return LerpUnclamped(a, b, t);
-        float th = MathF.Acos(d), s = MathF.Sin(th);
-        return Add(Scale(a, MathF.Sin((1 - t) * th) / s), Scale(b, MathF.Sin(t * th) / s)).normalized;
-    }
     public static Quaternion operator *(Quaternion a, Quaternion b) => new(
         a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
         a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
@@ -228,12 +160,6 @@ public struct Quaternion
         var t = 2f * Vector3.Cross(u, v);
         return v + q.w * t + Vector3.Cross(u, t);
     }
-    // q and -q are the same rotation, so both count as equal.
-    public static bool operator ==(Quaternion a, Quaternion b) => MathF.Abs(Dot(a, b)) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-    public override bool Equals(object o) => o is Quaternion q && (x, y, z, w).Equals((q.x, q.y, q.z, q.w));
-    public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-    public override string ToString() => Mathf.Fmt("({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
 }
 
 public struct Color
@@ -241,48 +167,27 @@ public struct Color
     public float r, g, b, a;
     public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public static Color white => new(1, 1, 1);
-    public static Color black => new(0, 0, 0);
-    public static Color clear => new(0, 0, 0, 0);
     public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return x * (1f - t) + y * t; }
     public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
     public static Color operator *(Color x, float d) => new(x.r * d, x.g * d, x.b * d, x.a * d);
-    public static Color operator *(float d, Color x) => x * d;
     public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
-    public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
-    public override string ToString() => Mathf.Fmt("RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
 }
 
 public struct Rect
 {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) => (this.x, this.y, this.width, this.height) = (x, y, width, height);
-    public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-    public Vector2 position => new(x, y);
-    public Vector2 size => new(width, height);
-    public Vector2 center => new(x + width / 2, y + height / 2);
-    public float xMin => MathF.Min(x, x + width);
-    public float yMin => MathF.Min(y, y + height);
-    public float xMax => MathF.Max(x, x + width);
-    public float yMax => MathF.Max(y, y + height);
-    public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
 }
 
 public struct Bounds
 {
     public Vector3 center, extents;
     public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-    public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
+    public Vector3 size => extents * 2f;
     public Vector3 min => center - extents;
     public Vector3 max => center + extents;
     public void SetMinMax(Vector3 lo, Vector3 hi) { extents = (hi - lo) * 0.5f; center = lo + extents; }
-    public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
     public void Encapsulate(Bounds b) => SetMinMax(Vector3.Min(min, b.min), Vector3.Max(max, b.max));
-    public bool Contains(Vector3 p)
-    {
-        Vector3 d = p - center, e = extents;
-        return MathF.Abs(d.x) <= e.x && MathF.Abs(d.y) <= e.y && MathF.Abs(d.z) <= e.z;
-    }
 }
 
 public struct Ray
@@ -290,23 +195,18 @@ public struct Ray
     Vector3 _direction;
     public Vector3 origin;
     public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; _direction = direction.normalized; }
-    public Vector3 direction { get => _direction; set => _direction = value.normalized; }
-    public Vector3 GetPoint(float distance) => origin + _direction * distance;
+    public Vector3 direction => _direction;
 }
 
 public static class Mathf
 {
-    public const float PI = MathF.PI, Infinity = float.PositiveInfinity, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
-    public const float Epsilon = float.Epsilon;
-    internal static string Fmt(string format, params object[] args) => string.Format(CultureInfo.InvariantCulture, format, args);
+    public const float PI = MathF.PI, Infinity = float.PositiveInfinity, Deg2Rad = PI / 180f;
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
-    public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Pow(float f, float p) => MathF.Pow(f, p);
     public static float Abs(float f) => MathF.Abs(f);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
-    public static float Min(params float[] v) { float m = v.Length > 0 ? v[0] : 0; foreach (var f in v) m = Min(m, f); return m; }
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
     public static float Max(params float[] v) { float m = v.Length > 0 ? v[0] : 0; foreach (var f in v) m = Max(m, f); return m; }
@@ -315,14 +215,9 @@ public static class Mathf
     public static float Clamp01(float v) => Clamp(v, 0f, 1f);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
-    public static float Round(float f) => MathF.Round(f);
     public static int RoundToInt(float f) => (int)MathF.Round(f); // half to even
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
-    public static bool Approximately(float a, float b) =>
-        MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), Epsilon * 8);
     public static float SmoothStep(float from, float to, float t)
     {
         t = Clamp01(t);
@@ -332,22 +227,10 @@ public static class Mathf
     public static float MoveTowards(float current, float target, float maxDelta) =>
         MathF.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
     public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-    public static float PingPong(float t, float length) => length - MathF.Abs(Repeat(t, length * 2f) - length);
     public static float DeltaAngle(float current, float target)
     {
         float d = Repeat(target - current, 360f);
         return d > 180f ? d - 360f : d;
-    }
-    public static float SmoothDamp(float current, float target, ref float velocity, float smoothTime,
-        float maxSpeed = Infinity) => SmoothDamp(current, target, ref velocity, smoothTime, maxSpeed, Time.deltaTime);
-    // The spring of Vector3.SmoothDamp on one axis.
-    public static float SmoothDamp(float current, float target, ref float velocity, float smoothTime, float maxSpeed,
-        float deltaTime)
-    {
-        Vector3 v = new(velocity, 0, 0);
-        float r = Vector3.SmoothDamp(new(current, 0), new(target, 0), ref v, smoothTime, maxSpeed, deltaTime).x;
-        velocity = v.x;
-        return r;
     }
 
     // Gradient noise on a unit lattice: corners get one of 16 unit gradients (off the axes, so no row of cells
@@ -380,23 +263,14 @@ public static class Mathf
 public static class Random
 {
     static System.Random _rng = new();
-    public static void InitState(int seed) => _rng = new System.Random(seed);
     public static float value => (float)_rng.NextDouble();
     public static float Range(float min, float max) => min + (max - min) * value;
     // Top excluded; with min > max the result lies in (max, min].
     public static int Range(int min, int max) => min < max ? _rng.Next(min, max) : min > max ? min - _rng.Next(min - max) : min;
-    // Uniform points by rejection from the enclosing square/cube.
+    // Uniform points by rejection from the enclosing cube.
     public static Vector3 insideUnitSphere
     {
         get { Vector3 p; do p = new(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (p.sqrMagnitude > 1f); return p; }
-    }
-    public static Vector2 insideUnitCircle
-    {
-        get { Vector2 p; do p = new(Range(-1f, 1f), Range(-1f, 1f)); while (p.sqrMagnitude > 1f); return p; }
-    }
-    public static Vector3 onUnitSphere
-    {
-        get { Vector3 p; do p = insideUnitSphere; while (p.sqrMagnitude < 1e-4f); return p.normalized; }
     }
 }
 
@@ -429,22 +303,6 @@ public class Gradient
         Array.Sort((float[])_at.Clone(), _av);
         Array.Sort(_at);
     }
-    public Color Evaluate(float time)
-    {
-        Color c = Sample(_ct, _cv, time);
-        c.a = Sample(_at, _av, time).x;
-        return c;
-    }
-    // Linear between the keys either side of t, held flat past the ends.
-    static Vector4 Sample(float[] ts, Vector4[] vs, float t)
-    {
-        if (ts.Length == 0) return Vector4.one;
-        int i = 0;
-        while (i < ts.Length && ts[i] < t) i++;
-        if (i == 0 || i == ts.Length) return vs[Math.Min(i, ts.Length - 1)];
-        float span = ts[i] - ts[i - 1];
-        return vs[i - 1] + (vs[i] - vs[i - 1]) * (span > 0 ? (t - ts[i - 1]) / span : 1f);
-    }
 }
 
 public struct Keyframe
@@ -460,10 +318,8 @@ public class AnimationCurve
     public AnimationCurve(params Keyframe[] keys) => this.keys = keys ?? new Keyframe[0];
     public Keyframe[] keys
     {
-        get => (Keyframe[])_keys.Clone();
         set { _keys = (Keyframe[])value.Clone(); Array.Sort(_keys, (p, q) => p.time.CompareTo(q.time)); }
     }
-    public int length => _keys.Length;
     public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
     {
         float s = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;

@@ -10,7 +10,6 @@ namespace UnityEngine
         public Collider collider;
         public float distance;
         public Vector3 point;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
@@ -29,7 +28,7 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
+        public bool enabled { get; } = true;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)

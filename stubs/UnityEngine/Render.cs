@@ -6,16 +6,16 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
 {
     using UnityEngine.Rendering;
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum PrimitiveType { Sphere, Cube, Quad }
+    public enum LightType { Spot, Point }
+    public enum LightShadows { None, Soft }
 
     public partial class GameObject
     {
@@ -64,9 +64,6 @@ namespace UnityEngine
         }
 
         public static void SetGlobalFloat(int nameID, float value) => _globals[nameID] = value;
-        public static void SetGlobalFloat(string name, float value) => SetGlobalFloat(PropertyToID(name), value);
-        public static float GetGlobalFloat(int nameID) => _globals.TryGetValue(nameID, out var v) ? v : 0f;
-        public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
     }
 
     public class Material : Object
@@ -76,63 +73,38 @@ namespace UnityEngine
 
         // A new material starts with its shader's white main colour.
         public Material(Shader shader) { this.shader = shader; _p = new PropertyMap(); color = Color.white; }
-        public Material(Material source) { shader = source.shader; name = source.name; _p = new PropertyMap(source._p); }
 
-        // URP shaders mark _BaseColor/_BaseMap as the main colour and texture; others use Unity's defaults.
-        int Main(bool tex) => Shader.PropertyToID(shader != null && shader.name.StartsWith("Universal Render Pipeline/")
-            ? (tex ? "_BaseMap" : "_BaseColor") : (tex ? "_MainTex" : "_Color"));
+        // URP shaders mark _BaseColor as the main colour; others use Unity's default.
+        int Main() => Shader.PropertyToID(shader != null && shader.name.StartsWith("Universal Render Pipeline/")
+            ? "_BaseColor" : "_Color");
 
-        public Color color { get => GetColor(Main(false)); set => SetColor(Main(false), value); }
-        public Texture mainTexture { get => _p.Get<Texture>(Main(true)); set => _p[Main(true)] = value; }
-        public bool HasProperty(int nameID) => _p.ContainsKey(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+        public Color color { set => SetColor(Main(), value); }
         public void SetFloat(int nameID, float value) => _p[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public float GetFloat(int nameID) => _p.Get<float>(nameID);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetColor(int nameID, Color value) => _p[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public Color GetColor(int nameID) => _p.Get<Color>(nameID);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal PropertyMap _p = new();
 
-        public void Clear() => _p.Clear();
         public void SetFloat(int nameID, float value) => _p[nameID] = value;
         public void SetColor(int nameID, Color value) => _p[nameID] = value;
         public void SetTexture(int nameID, Texture value) => _p[nameID] = value;
         public void SetVector(int nameID, Vector4 value) => _p[nameID] = value;
         public float GetFloat(int nameID) => _p.Get<float>(nameID);
-        public Color GetColor(int nameID) => _p.Get<Color>(nameID);
-        public Texture GetTexture(int nameID) => _p.Get<Texture>(nameID);
-        public Vector4 GetVector(int nameID) => _p.Get<Vector4>(nameID);
     }
 
     public class Renderer : Component
     {
         PropertyMap _block = new();
-        Material _instance;
 
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
         public Bounds localBounds { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-
-        // Like Unity, reading material gives this renderer its own copy of the shared one (once).
-        public Material material
-        {
-            get
-            {
-                if (sharedMaterial is not null && !ReferenceEquals(sharedMaterial, _instance))
-                    sharedMaterial = _instance = new Material(sharedMaterial) { name = sharedMaterial.name + " (Instance)" };
-                return sharedMaterial;
-            }
-            set => sharedMaterial = value;
-        }
 
         public Bounds bounds => WorldBox(transform, localBounds.center, localBounds.size);
 
@@ -157,41 +129,33 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public class Texture : Object
-    {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
-    }
+    public class Texture : Object { }
 
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height) { }
     }
 
     public class Sprite : Object
     {
         Sprite() { }
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite();
     }
 
     public class Light : Behaviour
     {
         public LightType type = LightType.Point;
-        public float intensity = 1f, range = 10f, spotAngle = 30f;
-        public Color color = Color.white;
+        public float intensity = 1f, range = 10f;
         public LightShadows shadows = LightShadows.None;
     }
 
     // Perspective camera looking along its transform's forward, over the whole screen (pixel (0,0) bottom-left).
     public class Camera : Behaviour
     {
-        float _aspect;
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
+        public float fieldOfView = 60f, nearClipPlane = 0.3f;
         public bool allowMSAA = true;
 
-        public float aspect { get => _aspect > 0f ? _aspect : (float)Screen.width / Screen.height; set => _aspect = value; }
+        public float aspect => (float)Screen.width / Screen.height;
 
         public static Camera main
         {
@@ -223,10 +187,10 @@ namespace UnityEngine
         }
     }
 
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemSimulationSpace { Local, World }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
+    public enum ParticleSystemRenderMode { Billboard }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants }
 
     public class ParticleSystemRenderer : Renderer
     {
@@ -258,11 +222,8 @@ namespace UnityEngine
         public struct MinMaxGradient
         {
             public Gradient gradient;
-            public Color color;
             public MinMaxGradient(Gradient gradient) : this() { this.gradient = gradient; }
-            public MinMaxGradient(Color color) : this() { this.color = color; }
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
 
         // Modules are classes (structs in Unity) so that `var m = ps.main; m.loop = false;` writes through.
@@ -317,7 +278,6 @@ namespace UnityEngine
         public EmissionModule emission { get; } = new();
         public ShapeModule shape { get; } = new();
 
-        public bool isPlaying => _playing;
         public int particleCount { get { Simulate(); return _live.Count; } }
 
         protected internal override void OnAttached()
@@ -362,14 +322,6 @@ namespace UnityEngine
                 });
                 emittedTotal++;
             }
-        }
-
-        public int GetParticles(Particle[] particles)
-        {
-            Simulate();
-            int n = Math.Min(particles.Length, _live.Count);
-            _live.CopyTo(0, particles, 0, n);
-            return n;
         }
 
         void Simulate()

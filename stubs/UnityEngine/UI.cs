@@ -1,5 +1,5 @@
-// Stand-in for Unity, written for this game: RectTransform, Canvas, CanvasGroup, RectTransformUtility, TextAnchor,
-// UnityEngine.UI (Graphic, Text, Image, Selectable, Button, Slider), UnityEngine.Events and UnityEngine.EventSystems.
+// Stand-in for Unity, written for this game: RectTransform, Canvas, CanvasGroup, RectTransformUtility,
+// UnityEngine.UI (Graphic, Text, Image, Button, Slider), UnityEngine.Events and UnityEngine.EventSystems.
 // Nothing is drawn; layout, text measuring and pointer raycasts are worked out for real.
 using System;
 using System.Collections.Generic;
@@ -8,9 +8,6 @@ using UnityEngine.Events;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-
     public class RectTransform : Transform
     {
         static readonly Vector2 Half = new Vector2(0.5f, 0.5f);
@@ -24,7 +21,7 @@ namespace UnityEngine
         public Vector2 sizeDelta { get => _sizeDelta; set { _sizeDelta = value; Place(true); } }
 
         // The root of a screen canvas is the screen itself (Screen Space Overlay: one world unit is one pixel).
-        bool IsScreen => _canvas != null && _canvas.renderMode != RenderMode.WorldSpace && !(parent is RectTransform);
+        bool IsScreen => _canvas != null && !(parent is RectTransform);
 
         public Rect rect
         {
@@ -86,10 +83,6 @@ namespace UnityEngine
 
     public class Canvas : Behaviour
     {
-        RenderMode _renderMode;
-        public RenderMode renderMode { get => _renderMode; set { _renderMode = value; Fit(); } }
-        public int sortingOrder { get; set; }
-
         protected internal override void OnAttached()
         {
             base.OnAttached();
@@ -154,8 +147,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> _calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke() { foreach (var c in _calls.ToArray()) c(); }
     }
 
@@ -163,8 +154,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke(T0 arg0) { foreach (var c in _calls.ToArray()) c(arg0); }
     }
 }
@@ -189,9 +178,6 @@ namespace UnityEngine.UI
         static readonly Regex RichTags = new Regex("</?(b|i|color|size|material|quad)(=[^>]*)?>");
         public string text { get; set; } = "";
         public int fontSize { get; set; } = 14;
-        public TextAnchor alignment { get; set; }
-        public bool supportRichText { get; set; } = true;
-        public float lineSpacing { get; set; } = 1f;
 
         // Measured as if glyphs averaged 0.5 × fontSize wide, word-wrapped at the rect's width; a line is 1.15 × fontSize.
         public float preferredHeight
@@ -199,7 +185,7 @@ namespace UnityEngine.UI
             get
             {
                 if (string.IsNullOrEmpty(text)) return 0f;
-                string s = supportRichText ? RichTags.Replace(text, "") : text;
+                string s = RichTags.Replace(text, "");
                 float width = rectTransform != null ? rectTransform.rect.width : 0f;
                 int max = width > 0f && fontSize > 0 ? Math.Max(1, (int)(width / (0.5f * fontSize))) : int.MaxValue;
                 int lines = 0;
@@ -216,50 +202,35 @@ namespace UnityEngine.UI
                         len = w;
                     }
                 }
-                return lines * fontSize * lineSpacing * 1.15f;
+                return lines * fontSize * 1.15f;
             }
         }
     }
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         float _fillAmount = 1f;
         public Sprite sprite { get; set; }
-        public Type type { get; set; }
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public int fillOrigin { get; set; }
         public float fillAmount { get => _fillAmount; set => _fillAmount = Mathf.Clamp01(value); }
     }
 
-    public class Selectable : MonoBehaviour
+    public class Button : MonoBehaviour
     {
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
-        // As in Unity, a CanvasGroup above with interactable off makes it non-interactable too.
-        public bool IsInteractable() => interactable && CanvasGroup.Allows(transform, g => g.interactable);
+        public UnityEvent onClick { get; set; } = new UnityEvent();
     }
 
-    public class Button : Selectable
+    public class Slider : MonoBehaviour
     {
-        public class ButtonClickedEvent : UnityEvent { }
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-    }
-
-    public class Slider : Selectable
-    {
-        public class SliderEvent : UnityEvent<float> { }
-        float _value, _min, _max = 1f;
-        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
-        public float minValue { get => _min; set { _min = value; Set(_value, true); } }
-        public float maxValue { get => _max; set { _max = value; Set(_value, true); } }
+        float _value;
+        public UnityEvent<float> onValueChanged { get; set; } = new UnityEvent<float>();
         public float value { get => _value; set => Set(value, true); }
         public void SetValueWithoutNotify(float input) => Set(input, false);
 
         void Set(float v, bool notify)
         {
-            v = Mathf.Clamp(v, _min, _max);
+            v = Mathf.Clamp01(v);
             if (v == _value) return;
             _value = v;
             if (notify) onValueChanged.Invoke(v);

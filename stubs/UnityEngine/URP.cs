@@ -10,57 +10,43 @@ namespace UnityEngine.Rendering
 {
     public abstract class VolumeParameter
     {
-        public bool overrideState { get; set; }
         internal abstract void CopyFrom(VolumeParameter other);
     }
 
     public class VolumeParameter<T> : VolumeParameter
     {
         protected T _value;
-        public VolumeParameter(T value = default, bool overrideState = false) { _value = value; this.overrideState = overrideState; }
+        public VolumeParameter(T value) { _value = value; }
         public virtual T value { get => _value; set => _value = value; }
-        public void Override(T x) { overrideState = true; value = x; }
+        public void Override(T x) { value = x; }
         internal override void CopyFrom(VolumeParameter other)
         {
             var o = (VolumeParameter<T>)other;
             _value = o._value;
-            overrideState = o.overrideState;
         }
     }
 
     public class BoolParameter : VolumeParameter<bool>
     {
-        public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { }
+        public BoolParameter(bool value) : base(value) { }
     }
 
-    public class IntParameter : VolumeParameter<int>
-    {
-        public IntParameter(int value, bool overrideState = false) : base(value, overrideState) { }
-    }
-
-    public class ClampedIntParameter : IntParameter
+    public class ClampedIntParameter : VolumeParameter<int>
     {
         public int min, max;
-        public ClampedIntParameter(int value, int min, int max, bool overrideState = false) : base(value, overrideState) { this.min = min; this.max = max; }
+        public ClampedIntParameter(int value, int min, int max) : base(value) { this.min = min; this.max = max; }
         public override int value { get => _value; set => _value = Mathf.Clamp(value, min, max); }
     }
 
     public class FloatParameter : VolumeParameter<float>
     {
-        public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { }
-    }
-
-    public class MinFloatParameter : FloatParameter
-    {
-        public float min;
-        public MinFloatParameter(float value, float min, bool overrideState = false) : base(value, overrideState) { this.min = min; }
-        public override float value { get => _value; set => _value = Mathf.Max(value, min); }
+        public FloatParameter(float value) : base(value) { }
     }
 
     public class ClampedFloatParameter : FloatParameter
     {
         public float min, max;
-        public ClampedFloatParameter(float value, float min, float max, bool overrideState = false) : base(value, overrideState) { this.min = min; this.max = max; }
+        public ClampedFloatParameter(float value, float min, float max) : base(value) { this.min = min; this.max = max; }
         public override float value { get => _value; set => _value = Mathf.Clamp(value, min, max); }
     }
 
@@ -77,11 +63,11 @@ namespace UnityEngine.Rendering
     {
         public List<VolumeComponent> components = new List<VolumeComponent>();
 
-        public T Add<T>(bool overrides = false) where T : VolumeComponent
+        // Parameters keep no override state (nothing reads it), so overrides changes nothing.
+        public T Add<T>(bool overrides) where T : VolumeComponent
         {
             if (Has<T>()) throw new InvalidOperationException("Component already exists in the volume");
             var c = CreateInstance<T>();
-            foreach (var p in c.parameters) p.overrideState = overrides;
             components.Add(c);
             return c;
         }
@@ -115,8 +101,6 @@ namespace UnityEngine.Rendering
     public class Volume : MonoBehaviour
     {
         public VolumeProfile sharedProfile;
-        public bool isGlobal = true;
-        public float weight = 1f;
         VolumeProfile _profile;
 
         // The first read gives this volume its own copy, so changes leave the shared profile alone.
@@ -154,13 +138,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing, TemporalAntiAliasing }
-    public enum DepthOfFieldMode { Off, Gaussian, Bokeh }
-
-    public sealed class DepthOfFieldModeParameter : VolumeParameter<DepthOfFieldMode>
-    {
-        public DepthOfFieldModeParameter(DepthOfFieldMode value, bool overrideState = false) : base(value, overrideState) { }
-    }
+    public enum AntialiasingMode { None, FastApproximateAntialiasing }
 
     public sealed class Vignette : VolumeComponent
     {
@@ -175,35 +153,18 @@ namespace UnityEngine.Rendering.Universal
 
     public sealed class Bloom : VolumeComponent
     {
-        public MinFloatParameter intensity = new MinFloatParameter(0f, 0f);
         public BoolParameter highQualityFiltering = new BoolParameter(false);
         public ClampedIntParameter maxIterations = new ClampedIntParameter(6, 2, 8);
     }
 
-    public sealed class DepthOfField : VolumeComponent
-    {
-        public DepthOfFieldModeParameter mode = new DepthOfFieldModeParameter(DepthOfFieldMode.Off);
-    }
-
-    public sealed class FilmGrain : VolumeComponent
-    {
-        public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
-    }
-
-    public sealed class ChromaticAberration : VolumeComponent
-    {
-        public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
-    }
-
-    public sealed class LensDistortion : VolumeComponent
-    {
-        public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, -1f, 1f);
-    }
+    public sealed class DepthOfField : VolumeComponent { }
+    public sealed class FilmGrain : VolumeComponent { }
+    public sealed class ChromaticAberration : VolumeComponent { }
+    public sealed class LensDistortion : VolumeComponent { }
 
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
         public AntialiasingMode antialiasing { get; set; }
-        public bool renderPostProcessing { get; set; }
     }
 
     public class UniversalRenderPipelineAsset : RenderPipelineAsset

@@ -66,7 +66,7 @@ namespace Jam.Tests
             g.Text("preview").Split("   ")[1].Split(" = ")[0].Split(" × ").Select(int.Parse).ToArray() is var n ? (n[0], n[1]) : default;
 
         static bool Sealed(Card c) => UnityEngine.Object.FindObjectsByType<CardView>(UnityEngine.FindObjectsSortMode.None)
-            .Any(v => v.card.Equals(c) && v.transform.Find("Seal") != null);
+            .Any(v => v.card.Equals(c) && v.GetComponentsInChildren<UnityEngine.Transform>().Any(t => t.name == "Seal"));
 
         [Fact]
         public void ShopSellsItemsThatCountInLaterPlays()
