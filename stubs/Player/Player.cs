@@ -159,6 +159,8 @@ namespace Player
             Console.OutputEncoding = Encoding.UTF8;
             var player = new GamePlayer(webgl, frame);
             player.Start();
+            // What a person sees first is the first frame.
+            player.Frames(1);
             string line;
             while ((line = Console.In.ReadLine()) != null && line.Trim() != "quit")
             {

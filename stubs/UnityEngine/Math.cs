@@ -74,6 +74,8 @@ public struct Vector3
     // As in Unity, == is approximate (squared distance under 1e-10).
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
+    public override bool Equals(object o) => o is Vector3 v && this == v;
+    public override int GetHashCode() => 0; // == is approximate, so equal vectors must hash alike
 }
 
 public struct Vector4
