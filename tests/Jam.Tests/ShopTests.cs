@@ -212,5 +212,30 @@ namespace Jam.Tests
             g.Choose(cards);
             Assert.Equal((r.Chips + 15, r.mult + 1), Preview(g));
         }
+
+        [Fact]
+        public void BlindShadowSilencesOwnedItems()
+        {
+            // Night 2's boss may be the blind shadow: shadow 5 is beaten, an item that always adds is bought,
+            // then new games until that boss shows.
+            var always = new[] { "Item Cigarettes", "Item Chess", "Item AlarmClock" };
+            for (int i = 0; i < 300; i++)
+            {
+                var g = ToShop(d => d.startBlind = 4);
+                var item = Offers(g, "Item").FirstOrDefault(always.Contains);
+                if (item == null) continue;
+                g.Do("click " + item, "wait 1");
+                Next(g);
+                if (g.Text("ruleText") != "Твои вещи не работают") continue;
+                var best = PokerHands.Ranked(g.Hand(), 5)[0];
+                g.Choose(best.cards);
+                g.Do("click playButton");
+                Assert.True(g.WaitFor("Слепая тень: вещи молчат", 3));
+                Assert.True(g.WaitFor("Выбери до", 15) || g.Shows("Тень рассеялась"));
+                Assert.Equal(best.result.Score, g.Score());
+                return;
+            }
+            Assert.Fail("the blind shadow never came");
+        }
     }
 }
