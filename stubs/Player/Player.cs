@@ -62,28 +62,10 @@ namespace Player
 
         static string Plain(string s) => Regex.Replace(s, "<[^>]*>", "").Replace("\n", " / ").Trim();
 
-        static bool Shown(Component c)
-        {
-            for (var t = c.transform; t != null; t = t.parent)
-            {
-                var g = t.GetComponent<CanvasGroup>();
-                if (g != null && g.alpha < 0.01f) return false;
-                if (g != null && g.ignoreParentGroups) break;
-            }
-            return true;
-        }
+        static bool Shown(Component c) => CanvasGroup.Allows(c.transform, g => g.alpha >= 0.01f);
 
-        static bool Pressable(Button b)
-        {
-            if (!b.isActiveAndEnabled || !b.interactable || !Shown(b)) return false;
-            for (var t = b.transform; t != null; t = t.parent)
-            {
-                var g = t.GetComponent<CanvasGroup>();
-                if (g != null && (!g.interactable || !g.blocksRaycasts)) return false;
-                if (g != null && g.ignoreParentGroups) break;
-            }
-            return true;
-        }
+        static bool Pressable(Button b) => b.isActiveAndEnabled && b.interactable && Shown(b)
+            && CanvasGroup.Allows(b.transform, g => g.interactable && g.blocksRaycasts);
 
         static IEnumerable<Collider> WorldColliders() =>
             UnityEngine.Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c => c.enabled);

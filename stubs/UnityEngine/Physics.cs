@@ -28,7 +28,7 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; } = true;
+        public bool enabled { get; set; } = true;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)

@@ -121,18 +121,8 @@ namespace UnityEngine
     {
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
         {
-            localPoint = Vector2.zero;
-            Vector3 world = new Vector3(screenPoint.x, screenPoint.y, 0f);
-            if (cam != null)
-            {
-                // Camera or world-space canvas: where the camera ray through the point meets the rect's plane.
-                Ray ray = cam.ScreenPointToRay(world);
-                Vector3 n = rect.forward;
-                float den = Vector3.Dot(ray.direction, n);
-                if (Mathf.Abs(den) < 1e-6f) return false;
-                world = ray.origin + ray.direction * (Vector3.Dot(rect.position - ray.origin, n) / den);
-            }
-            localPoint = rect.InverseTransformPoint(world);
+            // Screen Space Overlay (the game passes no camera): world units are pixels.
+            localPoint = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, 0f));
             return true;
         }
     }
@@ -218,13 +208,13 @@ namespace UnityEngine.UI
     {
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
-        public UnityEvent onClick { get; set; } = new UnityEvent();
+        public UnityEvent onClick { get; } = new UnityEvent();
     }
 
     public class Slider : MonoBehaviour
     {
         float _value;
-        public UnityEvent<float> onValueChanged { get; set; } = new UnityEvent<float>();
+        public UnityEvent<float> onValueChanged { get; } = new UnityEvent<float>();
         public float value { get => _value; set => Set(value, true); }
         public void SetValueWithoutNotify(float input) => Set(input, false);
 
@@ -244,7 +234,7 @@ namespace UnityEngine.EventSystems
 
     public class EventSystem : MonoBehaviour
     {
-        public static EventSystem current { get; set; }
+        public static EventSystem current { get; private set; }
 
         void OnEnable() => current = this;
         void OnDisable() { if (current == this) current = null; }

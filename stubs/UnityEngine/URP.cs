@@ -112,7 +112,6 @@ namespace UnityEngine.Rendering
                     _profile = sharedProfile != null ? sharedProfile.Copy() : ScriptableObject.CreateInstance<VolumeProfile>();
                 return _profile;
             }
-            set => _profile = value;
         }
     }
 
@@ -121,18 +120,10 @@ namespace UnityEngine.Rendering
     public static class GraphicsSettings
     {
         static RenderPipelineAsset _pipeline;
-        static bool _set;
 
-        // The project renders with URP, so until set this is one shared UniversalRenderPipelineAsset.
-        public static RenderPipelineAsset currentRenderPipeline
-        {
-            get
-            {
-                if (!_set) { _set = true; _pipeline = ScriptableObject.CreateInstance<Universal.UniversalRenderPipelineAsset>(); }
-                return _pipeline;
-            }
-            set { _set = true; _pipeline = value; }
-        }
+        // The project renders with URP: one shared UniversalRenderPipelineAsset.
+        public static RenderPipelineAsset currentRenderPipeline =>
+            _pipeline ??= ScriptableObject.CreateInstance<Universal.UniversalRenderPipelineAsset>();
     }
 }
 
