@@ -17,7 +17,10 @@ namespace Jam.Tests
         static (Play g, Blind b) Boss(BossRule rule, Func<Blind, List<Card>, bool> suits = null)
         {
             int at = Late.Contains(rule) ? 5 : 2;
-            for (int i = 0; i < 300; i++)
+            // The run is seeded from the clock, and nearby seeds give alike runs: the search is bounded by time,
+            // so that it spans enough seeds, not by a count of games.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < 60)
             {
                 var g = new Play(d => d.startBlind = at, frame: 0.05f, hints: false);
                 g.Do("key enter", "wait 2");

@@ -109,10 +109,12 @@ namespace Jam.Tests
         [Fact]
         public void WinningTheLastShadowBringsDawnAndAClickStartsANewRun()
         {
-            int game = 0;
+            // Runs and decks are seeded from the clock, and nearby seeds give alike games: bounded by time, not count.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             Play g;
-            do g = Start(14); while (!WinLastShadow(g) && ++game < 100);
-            Assert.True(game < 100, "no win in 100 games");
+            bool won;
+            do won = WinLastShadow(g = Start(14)); while (!won && clock.Elapsed.TotalSeconds < 90);
+            Assert.True(won, "no win in 90 s of games");
             Assert.DoesNotContain("Ночь 5 позади", g.Screen);
             g.Do("wait 3");
             Assert.True(g.Shows("Рассвет") && !g.Shows("(continueButton)"));

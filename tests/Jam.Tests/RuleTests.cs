@@ -15,7 +15,7 @@ namespace Jam.Tests
             .Select(t => new Card("csdm".IndexOf(t[1]) switch { -1 => throw new ArgumentException(t), var i => (Suit)i },
                 "23456789TJQKA".IndexOf(t[0]) + 2)).ToList();
 
-        public static IEnumerable<int> Keys(IEnumerable<Card> cards) => cards.Select(c => (int)c.suit * 100 + c.rank).OrderBy(k => k);
+        public static IEnumerable<int> Keys(IEnumerable<Card> cards) => cards.Select(c => c.GetHashCode()).OrderBy(k => k);
     }
 
     public class PokerHandsTests

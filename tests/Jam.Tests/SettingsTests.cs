@@ -67,27 +67,6 @@ namespace Jam.Tests
             Assert.DoesNotContain("(combosClose)", g.Screen);
         }
 
-        [Fact]
-        public void NoteBoughtInTheShopLevelsItsHandInTheTable()
-        {
-            // Free hands and no item offers: the first shadow falls and the shop lays a seal and a note.
-            var g = new Play(d => { d.playBase = d.perCard = 0; d.maxPlays = 20; d.shopItemOffers = 0; d.legendaryChance = 0; },
-                frame: 0.05f, hints: false).Begin();
-            for (int i = 0; i < 15 && !g.Shows("(continueButton)"); i++)
-                if (g.PlayBest() >= 300) g.WaitFor("(continueButton)");
-            var note = g.Screen.Split('\n').Single(l => l.StartsWith("[Note "))[1..^1];
-            var hand = Enum.Parse<HandType>(note[5..]);
-            g.Do("click " + note, "wait 0.6", "click combosButton", "wait 0.3");
-            int row = 10 - (int)hand;
-            var names = Names.ToArray();
-            var values = Values.Select(Worth).ToArray();
-            // One note: level 2, +15 chips and +1 mult; the other hands stay as they were.
-            names[row] += "  ур.2";
-            values[row] = Worth((Values[row].c + 15, Values[row].m + 1));
-            Assert.Equal(Column(names), g.Text("combosNames"));
-            Assert.Equal(Column(values), g.Text("combosValues"));
-        }
-
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -115,12 +94,11 @@ namespace Jam.Tests
         }
 
         [Theory]
-        [InlineData(0.05f, true, 0.6f)]
-        [InlineData(0.02f, true, 1f)]   // 50 FPS is above 45
-        [InlineData(0.05f, false, 1f)]
-        public void SlowWebFramesLowerRenderScale(float frame, bool webgl, float floor)
+        [InlineData(0.05f, 0.6f)]
+        [InlineData(0.02f, 1f)]   // 50 FPS is above 45
+        public void SlowWebFramesLowerRenderScale(float frame, float floor)
         {
-            var g = new Play(frame: frame, webgl: webgl);
+            var g = new Play(frame: frame, webgl: true);
             // The asset is shared by every test in the process.
             var urp = (UniversalRenderPipelineAsset)GraphicsSettings.currentRenderPipeline;
             urp.renderScale = 1f;

@@ -217,9 +217,10 @@ namespace Jam.Tests
         public void BlindShadowSilencesOwnedItems()
         {
             // Night 2's boss may be the blind shadow: shadow 5 is beaten, an item that always adds is bought,
-            // then new games until that boss shows.
+            // then new games until that boss shows (bounded by time: runs are seeded from the clock).
             var always = new[] { "Item Cigarettes", "Item Chess", "Item AlarmClock" };
-            for (int i = 0; i < 300; i++)
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < 90)
             {
                 var g = ToShop(d => d.startBlind = 4);
                 var item = Offers(g, "Item").FirstOrDefault(always.Contains);
