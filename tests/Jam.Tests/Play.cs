@@ -60,14 +60,10 @@ namespace Jam.Tests
 
         public List<Card> Hand() => Screen.Split('\n').Where(l => l.StartsWith("[Card ")).Select(l => Parse(l[6..^1])).ToList();
 
-        static readonly string[] Suits = { "Свеча", "Искра", "Дым", "Мотылёк" };
-
-        public static Card Parse(string s)
-        {
-            var parts = s.Split(' ');
-            int rank = parts[0] switch { "J" => 11, "Q" => 12, "K" => 13, "A" => 14, var n => int.Parse(n) };
-            return new Card((Suit)Array.IndexOf(Suits, parts[1]), rank);
-        }
+        // "7 Искра" back to its card, through the game's own labels.
+        public static Card Parse(string s) =>
+            Enumerable.Range(0, 4).SelectMany(suit => Enumerable.Range(2, 13), (suit, rank) => new Card((Suit)suit, rank))
+                .Single(c => c.ToString() == s);
 
         public void Choose(IEnumerable<Card> cards) { foreach (var c in cards) Do("click Card " + c); }
 
