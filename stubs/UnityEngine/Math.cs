@@ -229,11 +229,6 @@ public static class Mathf
     public static float MoveTowards(float current, float target, float maxDelta) =>
         MathF.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
     public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-    public static float DeltaAngle(float current, float target)
-    {
-        float d = Repeat(target - current, 360f);
-        return d > 180f ? d - 360f : d;
-    }
 
     // Gradient noise on a unit lattice: corners get one of 16 unit gradients (off the axes, so no row of cells
     // is flat) through a permutation shuffled from a fixed seed, so every run gives the same noise.

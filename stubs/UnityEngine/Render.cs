@@ -278,8 +278,6 @@ namespace UnityEngine
         public EmissionModule emission { get; } = new();
         public ShapeModule shape { get; } = new();
 
-        public int particleCount { get { Simulate(); return _live.Count; } }
-
         protected internal override void OnAttached()
         {
             if (GetComponent<ParticleSystemRenderer>() == null) gameObject.AddComponent<ParticleSystemRenderer>();

@@ -66,7 +66,7 @@ namespace Jam.Tests
                 camLow = Math.Min(camLow, cam.localPosition.y);
                 camHigh = Math.Max(camHigh, cam.localPosition.y);
                 // Roll comes only from a shake.
-                shake = Math.Max(shake, Math.Abs(Mathf.DeltaAngle(0, cam.localEulerAngles.z)));
+                shake = Math.Max(shake, (float)Math.Abs(Math.IEEERemainder(cam.localEulerAngles.z, 360)));
                 leanedBack |= leaned && rig.lean == 0f;
                 leaned |= rig.lean == 1f && Vector3.Distance(rig.transform.position, rig.leanPosition) < 0.08f;
                 float eye = Prop(shadow.eyes[0], "_Intensity");
