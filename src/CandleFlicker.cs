@@ -53,10 +53,11 @@ namespace Jam
             if (_mpb == null) _mpb = new MaterialPropertyBlock();
             // A per-enable seed keeps several candles from flickering in step.
             _seed = Random.value * 100f;
-            if (candleLight != null)
+            if (candleLight != null && !_hasBase)
             {
-                // The base is captured only here, so a light assigned later gets no jitter until
-                // re-enabled.
+                // The base is captured once, at the first enable with a light: a re-enable after
+                // Update has moved the light would take in its jitter and offsets. A light assigned
+                // later gets no jitter until re-enabled.
                 _lightBasePos = candleLight.transform.localPosition;
                 _hasBase = true;
             }

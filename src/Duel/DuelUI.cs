@@ -130,8 +130,9 @@ namespace Jam.Duel
                 DOTween.To(() => waxFill.fillAmount, x => waxFill.fillAmount = x,
                     (float)wax / _maxWax, 0.5f).SetTarget(waxFill);
             }
-            // Resets the cost preview, so the ghost marks the new wax level.
-            SetWaxPreview(0);
+            // Resets the cost preview, so the ghost marks the new wax level. SetWaxPreview is not
+            // called: it would kill the trailing fill tween started above.
+            if (waxGhost != null) waxGhost.fillAmount = (float)_wax / _maxWax;
             resourcesText.text =
                 $"Ходы  <b>{plays}</b>    Сбросы  <b>{discards}</b>\n" +
                 $"<size=21>Предметы {items}/{maxItems}    Колода {deck}/{deckTotal}</size>";

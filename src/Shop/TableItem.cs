@@ -119,8 +119,9 @@ namespace Jam.Shop
 
         public void Hover(bool on)
         {
-            // Killing tweens first stops a quick hover-off from fighting the hover-on move; it
-            // also cuts short a running Pulse.
+            // Killing tweens first stops a quick hover-off from fighting the hover-on move. A running
+            // Pulse's punch scale is finished first, so the kill can't leave the scale off rest.
+            DOTween.Complete(this);
             transform.DOKill();
             // A small lift above the resting position.
             transform.DOMove(restPos + (on ? Vector3.up * 0.015f : Vector3.zero), 0.15f).SetEase(Ease.OutCubic);
@@ -131,7 +132,7 @@ namespace Jam.Shop
             // Snapping any earlier punch to its end keeps rapid pulses from stacking scale or
             // position offsets.
             transform.DOComplete();
-            transform.DOPunchScale(Vector3.one * 0.25f, 0.35f, 6, 0.6f);
+            transform.DOPunchScale(Vector3.one * 0.25f, 0.35f, 6, 0.6f).SetId(this);
             transform.DOPunchPosition(Vector3.up * 0.02f, 0.35f, 4, 0.5f);
         }
     }

@@ -77,18 +77,19 @@ namespace Jam.UI
                     highlight.localScale = Vector3.one;
                     // The pulse loops until the DOKill when the panel closes.
                     highlight.DOScale(1.05f, 0.6f).SetLoops(-1, LoopType.Yoyo)
-                        .SetEase(Ease.InOutSine);
+                        .SetEase(Ease.InOutSine).SetUpdate(true);
                 }
             }
 
             _ok = false;
             group.blocksRaycasts = group.interactable = true;
-            // Any running fade is killed before fading in again.
+            // Any running fade is killed before fading in again. The tweens run on real time, so
+            // the panel shows at timeScale 0 too.
             group.DOKill();
             DOTween.To(() => group.alpha, x => group.alpha = x, 1f, 0.3f)
-                .SetTarget(group);
+                .SetTarget(group).SetUpdate(true);
             panel.localScale = Vector3.one * 0.9f;
-            panel.DOScale(1f, 0.3f).SetEase(Ease.OutBack);
+            panel.DOScale(1f, 0.3f).SetEase(Ease.OutBack).SetUpdate(true);
 
             // Real time is used, so this works at timeScale 0. Early key presses are ignored for
             // this span.
@@ -103,14 +104,14 @@ namespace Jam.UI
             }
             group.blocksRaycasts = group.interactable = false;
             DOTween.To(() => group.alpha, x => group.alpha = x, 0f, 0.25f)
-                .SetTarget(group);
+                .SetTarget(group).SetUpdate(true);
             if (highlight != null)
             {
                 highlight.DOKill();
                 highlight.gameObject.SetActive(false);
             }
-            // Scaled time, unlike the realtime wait above.
-            yield return new WaitForSeconds(0.2f);
+            // Real time too, so the caller isn't held at timeScale 0.
+            yield return new WaitForSecondsRealtime(0.2f);
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace DG.Tweening
         internal Ease ease = Ease.OutQuad;
         internal TweenCallback onComplete;
         internal Sequence owner;
-        internal bool active = true, done, started;
+        internal bool active = true, done, started, independent; // independent: runs on unscaled time
         internal float lastTime = -1f;
         double _elapsed;
         int _cycle = -1;
@@ -199,6 +199,7 @@ namespace DG.Tweening
 
         public static Sequence Sequence() => new Sequence();
         public static int Kill(object targetOrId) => TweenManager.Kill(targetOrId, false);
+        public static int Complete(object targetOrId) => TweenManager.Kill(targetOrId, true, true);
         public static int KillAll() => TweenManager.Kill(null, false);
     }
 
@@ -209,6 +210,7 @@ namespace DG.Tweening
         public static T SetTarget<T>(this T t, object target) where T : Tween { t.target = target; return t; }
         public static T SetId<T>(this T t, object id) where T : Tween { t.id = id; return t; }
         public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween { t.onComplete = action; return t; }
+        public static T SetUpdate<T>(this T t, bool isIndependentUpdate) where T : Tween { t.independent = isIndependentUpdate; return t; }
 
         public static T SetLoops<T>(this T t, int loops, LoopType loopType) where T : Tween
         {
@@ -238,7 +240,7 @@ namespace DG.Tweening
         {
             float dt = Time.deltaTime;
             foreach (var t in _tweens.ToArray())
-                if (t.active) t.Step(dt);
+                if (t.active) t.Step(t.independent ? Time.unscaledDeltaTime : dt);
             _tweens.RemoveAll(t => !t.active);
         }
 
