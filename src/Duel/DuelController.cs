@@ -173,7 +173,7 @@ namespace Jam.Duel
         {
             var r = PokerHands.Evaluate(cards);
             int lvl = Level(r.type);
-            r.baseChips += lvl * 15;
+            r.baseChips += lvl * Notes.ChipsPerLevel;
             r.mult += lvl;
             return r;
         }
@@ -618,8 +618,8 @@ namespace Jam.Duel
 
         static int Price(TableItem it) => it.kind switch
         {
-            OfferKind.Seal => 15,
-            OfferKind.Note => 12,
+            OfferKind.Seal => Seals.Price,
+            OfferKind.Note => Notes.Price,
             _ => it.Def.price,
         };
 
@@ -1044,7 +1044,7 @@ namespace Jam.Duel
             {
                 var (bc, bm) = PokerHands.Base(type);
                 int lvl = Level(type);
-                bc += lvl * 15;
+                bc += lvl * Notes.ChipsPerLevel;
                 bm += lvl;
                 names.AppendLine(PokerHands.Name(type) + (lvl > 0 ? $"  <size=18><color=#f2a03d>ур.{lvl + 1}</color></size>" : ""));
                 when.AppendLine(desc);
