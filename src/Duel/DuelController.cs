@@ -61,7 +61,7 @@ namespace Jam.Duel
         public TutorialUI tutorial;
         public CanvasGroup hud;
 
-        Cards.Deck _deck;
+        Deck _deck;
         Blind _blind;
         int _blindIndex;
         int _score;
@@ -182,7 +182,7 @@ namespace Jam.Duel
 
         IEnumerator RunLoop()
         {
-            _deck = new Cards.Deck(Environment.TickCount);
+            _deck = new Deck(Environment.TickCount);
             // The seed is XORed so the run generator doesn't start from the same seed as the deck.
             Run.NewRun(new System.Random(Environment.TickCount ^ 0x5F3759DF));
             _wax = startWax;
@@ -722,7 +722,7 @@ namespace Jam.Duel
                 // A card nearer than an item blocks the item, so hovering over cards shows no item
                 // tooltip. A bought note or a sold item is neither on offer nor owned while it flies
                 // off, so it can't be bought or sold twice.
-                if (h.collider.GetComponent<Cards.CardView>() != null && h.distance < best) { hoverItem = null; best = h.distance; }
+                if (h.collider.GetComponent<CardView>() != null && h.distance < best) { hoverItem = null; best = h.distance; }
                 else if (it != null && (_forSale.Contains(it) || _owned.Contains(it)) && h.distance < best) { hoverItem = it; best = h.distance; }
             }
             if (hoverItem != _hoverItem)
@@ -856,7 +856,7 @@ namespace Jam.Duel
                 "Воск тратится на всё: каждый ход, каждый сброс карт и каждая покупка забирают немного воска.\n" +
                 "Если воск закончится, свеча погаснет — и ты проиграешь.\n" +
                 "<color=#a83a1c><b>Красная часть полосы</b></color> — это запас: воска в ней хватит примерно на 2 полных хода и 3 сброса. Старайся не опускаться ниже этой отметки.",
-                new Vector2(420, 170), (RectTransform)ui.waxPanel);
+                new Vector2(420, 170), ui.waxPanel);
             yield return Tutor("target", "Как победить",
                 "Набери столько очков, сколько написано в «Цели» наверху.\n" +
                 "Набрал — тень исчезнет, а свеча получит немного воска обратно.\n" +

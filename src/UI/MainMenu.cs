@@ -33,10 +33,9 @@ namespace Jam.UI
 
         void Awake()
         {
-            float v = s_volume;
-            AudioListener.volume = v;
+            AudioListener.volume = s_volume;
             // Setting the slider without notify avoids firing the listener during setup.
-            volume.SetValueWithoutNotify(v);
+            volume.SetValueWithoutNotify(s_volume);
             volume.onValueChanged.AddListener(x =>
             {
                 AudioListener.volume = x;
