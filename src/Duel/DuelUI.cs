@@ -221,11 +221,11 @@ namespace Jam.Duel
             Vector2 local;
             RectTransformUtility.ScreenPointToLocalPointInRectangle(
                 (RectTransform)rt.parent, screenPos, null, out local);
-            bool above = screenPos.x > Screen.width * 0.6f;
+            bool onRight = screenPos.x > Screen.width * 0.6f;
             // In the right 40% of the screen, a pivot x of 1.05 puts the panel left of the point;
             // otherwise -0.05 puts it to the right. Pivot y 0 puts the bottom edge 20 units above
             // the point.
-            rt.pivot = new Vector2(above ? 1.05f : -0.05f, 0f); // bottom edge
+            rt.pivot = new Vector2(onRight ? 1.05f : -0.05f, 0f); // bottom edge
             rt.anchoredPosition = local + new Vector2(0f, 20f);
             tooltip.alpha = 1f;
         }

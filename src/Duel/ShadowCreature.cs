@@ -7,10 +7,6 @@ namespace Jam.Duel
     /// сама тень только дышит, моргает и реагирует на попадание.
     public class ShadowCreature : MonoBehaviour
     {
-        /// <summary>
-        /// Shared by every eye and shadow renderer. Each use reads the renderer's own block first,
-        /// so properties set by other code on that renderer survive.
-        /// </summary>
         public Transform body;
         public Transform head;
         public Renderer[] eyes;
@@ -28,6 +24,10 @@ namespace Jam.Duel
         static readonly int OpacityId = Shader.PropertyToID("_Opacity");
         static readonly int ColorId = Shader.PropertyToID("_Color");
         MaterialPropertyBlock _mpbField;
+        /// <summary>
+        /// Shared by every eye and shadow renderer. Each use reads the renderer's own block first,
+        /// so properties set by other code on that renderer survive.
+        /// </summary>
         MaterialPropertyBlock _mpb => _mpbField ??= new MaterialPropertyBlock();
 
         float _nextBlink;

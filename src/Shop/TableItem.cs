@@ -4,12 +4,12 @@ using UnityEngine;
 
 namespace Jam.Shop
 {
-    // An object placed on the table: a seal, a note or a Tarot item.
+    // An object placed on the table: a seal, a note or an item.
     // Each of the three kinds is for its own offer.
     public class TableItem : MonoBehaviour
     {
         public OfferKind kind;
-        public ItemId id;             // Tarot
+        public ItemId id;             // item
         public SealType seal;         // seal
         public HandType hand;         // note (secret upgrade letter)
         public bool owned;            // this item is already in the player's collection
@@ -38,15 +38,15 @@ namespace Jam.Shop
             var t = go.AddComponent<TableItem>();
             t.kind = OfferKind.Note;
             t.hand = h;
-            var quad = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            var paper = GameObject.CreatePrimitive(PrimitiveType.Cube);
             // The primitive's own collider is removed at once, so only the root's BoxCollider
             // answers raycasts for the item.
-            Object.DestroyImmediate(quad.GetComponent<Collider>());
-            quad.transform.SetParent(go.transform, false);
-            quad.transform.localPosition = new Vector3(0, 0.004f, 0);
-            quad.transform.localRotation = Quaternion.Euler(-8f, 0, 4);
-            quad.transform.localScale = new Vector3(0.075f, 0.003f, 0.1f);
-            quad.GetComponent<Renderer>().sharedMaterial = cat.noteMaterial;
+            Object.DestroyImmediate(paper.GetComponent<Collider>());
+            paper.transform.SetParent(go.transform, false);
+            paper.transform.localPosition = new Vector3(0, 0.004f, 0);
+            paper.transform.localRotation = Quaternion.Euler(-8f, 0, 4);
+            paper.transform.localScale = new Vector3(0.075f, 0.003f, 0.1f);
+            paper.GetComponent<Renderer>().sharedMaterial = cat.noteMaterial;
             Finish(go, pos, yRot);
             return t;
         }
